@@ -77,8 +77,7 @@ namespace MergeTiffLib
 			// FixTags starts at the already shifted first appended IFD and adds the same shift to
 			// each later next-IFD pointer and to each out-of-line value offset.
 			FixTags(lastIFDOffset, fileSize-8);		
-			// Always returns false, whatever the outcome of the merge.
-			return false;
+			return true;
 		}
 
 		private void SetLastIFDOffset(int newLastIFDOffset)

@@ -44,7 +44,7 @@ namespace MergeTiffLib.Tests
 			{
 				tiff.OpenFile(target, files[0]);
 				foreach (string file in files.Skip(1))
-					tiff.MergeTiff(new TiffFile(file));
+					Assert.True(tiff.MergeTiff(new TiffFile(file)));
 			}
 			finally
 			{
