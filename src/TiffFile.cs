@@ -29,7 +29,7 @@ namespace MergeTiffLib
 		{
 			File.Copy(copyFilePath,filePath,true);
 			m_fs = new FileStream (filePath, FileMode.OpenOrCreate);
-			m_pageNum = 1;
+			m_pageNum = 0;
 			return true;
 		}
 	
@@ -193,8 +193,8 @@ namespace MergeTiffLib
 
 
 				byte[] outbytes;
-				// Page numbers continue from the count set when the target was opened by copying,
-				// so appended pages are numbered after it.
+				// PageNumber holds two SHORTs, the page counted from 0 and the total; appended pages
+				// are numbered 1, 2, ... after the target's page 0, with the total written as 0 (unknown).
 				if( tag == 297)
 				{
 //					If tag = 297 (PAGE NUMBER), we need to write new value

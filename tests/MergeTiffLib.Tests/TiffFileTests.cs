@@ -104,6 +104,28 @@ namespace MergeTiffLib.Tests
 			Assert.Equal(new[] { 8, 4, 6 }, Pages(merged).Select(p => p.Item1));
 		}
 
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void BothOpensNumberPagesOn(bool copyOpen)
+		{
+			string a = Write("a.tif", 4, 10, 72), b = Write("b.tif", 6, 20, 150), c = Write("c.tif", 8, 30, 300);
+			string target = Path.Combine(m_dir, "merged.tif");
+			TiffFile tiff = new TiffFile();
+			if (copyOpen)
+				tiff.OpenFile(target, a);
+			else
+			{
+				File.Copy(a, target);
+				tiff.OpenFile(target, FileMode.Open);
+			}
+			tiff.MergeTiff(new TiffFile(b));
+			tiff.MergeTiff(new TiffFile(c));
+			tiff.Close();
+
+			Assert.Equal(new[] { 0, 1, 2 }, Pages(target).Select(p => p.Item4));
+		}
+
 		[Fact]
 		public void BrokenFilesAreRefused()
 		{
