@@ -1,5 +1,4 @@
 using System;
-using MergeTiffLib;
 
 namespace MergeTiffLib.Example
 {

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using BitMiracle.LibTiff.Classic;
-using MergeTiffLib;
 using Xunit;
 
 namespace MergeTiffLib.Tests
