@@ -110,17 +110,17 @@ namespace MergeTiffLib.Tests
 		{
 			string a = Write("a.tif", 4, 10, 72), b = Write("b.tif", 6, 20, 150), c = Write("c.tif", 8, 30, 300);
 			string target = Path.Combine(m_dir, "merged.tif");
-			TiffFile tiff = new TiffFile();
 			if (copyOpen)
-				tiff.OpenFile(target, a);
+				Merge("merged.tif", a, b, c);
 			else
 			{
 				File.Copy(a, target);
+				TiffFile tiff = new TiffFile();
 				tiff.OpenFile(target, FileMode.Open);
+				tiff.MergeTiff(new TiffFile(b));
+				tiff.MergeTiff(new TiffFile(c));
+				tiff.Close();
 			}
-			tiff.MergeTiff(new TiffFile(b));
-			tiff.MergeTiff(new TiffFile(c));
-			tiff.Close();
 
 			Assert.Equal(new[] { 0, 1, 2 }, Pages(target).Select(p => p.Item4));
 		}
