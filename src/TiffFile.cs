@@ -28,6 +28,8 @@ namespace MergeTiffLib
 		public bool OpenFile(string filePath,string copyFilePath)
 		{
 			File.Copy(copyFilePath,filePath,true);
+			// The copy keeps a read-only source's read-only attribute, which would refuse the write below.
+			File.SetAttributes(filePath, FileAttributes.Normal);
 			m_fs = new FileStream (filePath, FileMode.OpenOrCreate);
 			m_pageNum = 0;
 			return true;
@@ -54,11 +56,21 @@ namespace MergeTiffLib
 			int fileSize = (int)m_fs.Length;
 
 
-			FileStream fs2 = new FileStream (filetoMerge.GetFileName(), FileMode.Open);
+			FileStream fs2 = new FileStream (filetoMerge.GetFileName(), FileMode.Open, FileAccess.Read);
 			int fileSize2 = (int)fs2.Length;
 			byte[] opbyte2 = new byte[fileSize2];
 			fs2.Read (opbyte2, 0, fileSize2); 
 			fs2.Close ();
+
+			// Offsets and counts are read little-endian, so both files must have the "II" byte
+			// order; this is checked before the target is written.
+			byte[] byteOrder = new byte[2];
+			m_fs.Seek(0, SeekOrigin.Begin);
+			m_fs.Read(byteOrder, 0, 2);
+			if( byteOrder[0] != 'I' || byteOrder[1] != 'I' || opbyte2[0] != 'I' || opbyte2[1] != 'I')
+			{
+				throw new NotSupportedException("only little-endian TIFF is supported");
+			}
 
 //	        we need to only seek to the end (m_fs.Length), merging the new TIF file from 8th byte         
 			m_fs.Position = m_fs.Length;
@@ -114,6 +126,8 @@ namespace MergeTiffLib
 
 				newifdoffset = BitConverter.ToInt32(opbytes,0);
 			}
+			// Appended pages are numbered on from the target's last page.
+			m_pageNum = visited.Count - 1;
 
 			// The loop stops after reading the zero next-IFD pointer of the target's last IFD, so
 			// stepping back 4 bytes puts the stream on that pointer, which is overwritten to link
@@ -194,7 +208,7 @@ namespace MergeTiffLib
 
 				byte[] outbytes;
 				// PageNumber holds two SHORTs, the page counted from 0 and the total; appended pages
-				// are numbered 1, 2, ... after the target's page 0, with the total written as 0 (unknown).
+				// are numbered on after the target's pages, with the total written as 0 (unknown).
 				if( tag == 297)
 				{
 //					If tag = 297 (PAGE NUMBER), we need to write new value
@@ -209,12 +223,21 @@ namespace MergeTiffLib
 					int size = GetTypeSize(type);
 					int sizeinByte = (int) (((long)size) * ((long)cnt));
 					// Only one strip offset held inline in the value field is supported; larger
-					// arrays would hold an offset to offsets that also need shifting.
-					if( sizeinByte > 4)
+					// arrays would hold an offset to offsets that also need shifting, and two inline
+					// SHORTs would each need their own shift.
+					if( sizeinByte > 4 || cnt > 1)
 					{
 						throw new NotSupportedException("stripoffset > 4 bytes");
 					}
 					//	adjust stripoffset by +offsetby
+					if( type == 3)
+					{
+						// A SHORT offset fills only the first two bytes; it is written back as a LONG,
+						// as the shifted offset may not fit in 16 bits.
+						value = BitConverter.ToUInt16(entrybytes, 8);
+						m_fs.Seek(tagoffset+2, SeekOrigin.Begin);
+						m_fs.Write(BitConverter.GetBytes((short)4), 0, 2);
+					}
 					value = value + offsetby;
 					m_fs.Seek(tagoffset+8, SeekOrigin.Begin);
 

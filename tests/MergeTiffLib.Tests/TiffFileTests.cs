@@ -15,11 +15,12 @@ namespace MergeTiffLib.Tests
 			Directory.Delete(m_dir, true);
 		}
 
-		// Writes an 8-bit grey TIFF of width x 3 pixels, all of one value, numbered page 0 of 1.
-		private string Write(string name, int width, byte value, double xres, int rowsPerStrip = 3)
+		// Writes an 8-bit grey TIFF of width x 3 pixels, all of one value, numbered page 0 of 1;
+		// mode "wb" writes it big-endian.
+		private string Write(string name, int width, byte value, double xres, int rowsPerStrip = 3, string mode = "w")
 		{
 			string path = Path.Combine(m_dir, name);
-			using (Tiff tif = Tiff.Open(path, "w"))
+			using (Tiff tif = Tiff.Open(path, mode))
 			{
 				tif.SetField(TiffTag.IMAGEWIDTH, width);
 				tif.SetField(TiffTag.IMAGELENGTH, 3);
@@ -32,6 +33,22 @@ namespace MergeTiffLib.Tests
 				for (int row = 0; row < 3; row++)
 					tif.WriteScanline(Enumerable.Repeat(value, width).ToArray(), row);
 			}
+			return path;
+		}
+
+		// Rewrites the first page's StripOffsets as inline SHORTs, as some writers store them.
+		private static string ShortStripOffsets(string path)
+		{
+			byte[] bytes = File.ReadAllBytes(path);
+			int ifd = BitConverter.ToInt32(bytes, 4);
+			int entry = Enumerable.Range(0, BitConverter.ToInt16(bytes, ifd)).Select(i => ifd + 2 + i * 12)
+				.First(e => BitConverter.ToInt16(bytes, e) == 273);
+			int count = BitConverter.ToInt32(bytes, entry + 4);
+			int offsets = count == 1 ? entry + 8 : BitConverter.ToInt32(bytes, entry + 8);
+			for (int i = 0; i < count; i++)
+				BitConverter.GetBytes((short)BitConverter.ToInt32(bytes, offsets + i * 4)).CopyTo(bytes, entry + 8 + i * 2);
+			bytes[entry + 2] = 3;
+			File.WriteAllBytes(path, bytes);
 			return path;
 		}
 
@@ -73,11 +90,12 @@ namespace MergeTiffLib.Tests
 		[Fact]
 		public void CopyOpenMergesPagesInOrder()
 		{
-			string first = Write("a.tif", 4, 10, 72);
+			// The first file is over 64 KiB, so b.tif's SHORT strip offset no longer fits in 16 bits once shifted.
+			string first = Write("a.tif", 22000, 10, 72);
 			byte[] firstBytes = File.ReadAllBytes(first);
-			string merged = Merge("merged.tif", first, Write("b.tif", 6, 20, 150), Write("c.tif", 8, 30, 300));
+			string merged = Merge("merged.tif", first, ShortStripOffsets(Write("b.tif", 6, 20, 150)), Write("c.tif", 8, 30, 300));
 
-			Assert.Equal(new[] { (4, (byte)10, 72.0), (6, (byte)20, 150.0), (8, (byte)30, 300.0) },
+			Assert.Equal(new[] { (22000, (byte)10, 72.0), (6, (byte)20, 150.0), (8, (byte)30, 300.0) },
 				Pages(merged).Select(p => (p.Item1, p.Item2, p.Item3)));
 			Assert.Equal(firstBytes, File.ReadAllBytes(first));
 		}
@@ -143,6 +161,8 @@ namespace MergeTiffLib.Tests
 			File.WriteAllBytes(outside, bytes);
 
 			string strips = Write("strips.tif", 4, 40, 72, 1);
+			string shortStrips = ShortStripOffsets(Write("shortstrips.tif", 4, 50, 72, 2));
+			string bigEndian = Write("bigendian.tif", 4, 60, 72, 3, "wb");
 
 			Assert.Equal("IFD chain contains a loop",
 				Assert.Throws<InvalidDataException>(() => Merge("m1.tif", good, loop)).Message);
@@ -150,6 +170,12 @@ namespace MergeTiffLib.Tests
 				Assert.Throws<InvalidDataException>(() => Merge("m2.tif", good, outside)).Message);
 			Assert.Equal("stripoffset > 4 bytes",
 				Assert.Throws<NotSupportedException>(() => Merge("m3.tif", good, strips)).Message);
+			Assert.Equal("stripoffset > 4 bytes",
+				Assert.Throws<NotSupportedException>(() => Merge("m5.tif", good, shortStrips)).Message);
+			Assert.Equal("only little-endian TIFF is supported",
+				Assert.Throws<NotSupportedException>(() => Merge("m6.tif", good, bigEndian)).Message);
+			Assert.Equal("only little-endian TIFF is supported",
+				Assert.Throws<NotSupportedException>(() => Merge("m7.tif", bigEndian, good)).Message);
 			Assert.Equal("IFD chain contains a loop",
 				Assert.Throws<InvalidDataException>(() => Merge("m4.tif", loop, good)).Message);
 		}
