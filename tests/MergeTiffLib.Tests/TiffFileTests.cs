@@ -162,7 +162,7 @@ namespace MergeTiffLib.Tests
 
 			string strips = Write("strips.tif", 4, 40, 72, 1);
 			string shortStrips = ShortStripOffsets(Write("shortstrips.tif", 4, 50, 72, 2));
-			string bigEndian = Write("bigendian.tif", 4, 60, 72, 3, "wb");
+			string bigEndian = Write("bigendian.tif", 4, 60, 72, mode: "wb");
 
 			Assert.Equal("IFD chain contains a loop",
 				Assert.Throws<InvalidDataException>(() => Merge("m1.tif", good, loop)).Message);
