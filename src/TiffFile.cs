@@ -185,7 +185,6 @@ namespace MergeTiffLib
 		private void FixIFDTags(int startIFDOffset, short nDirEntries, int offsetby)
 		{
 			int tagoffset;
-			byte[] opbytes = new byte[2];			
 			byte[] entrybytes = new byte[12];			
 			short tag, type;
 			uint cnt;
