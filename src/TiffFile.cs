@@ -220,7 +220,7 @@ namespace MergeTiffLib
 				{
 					//	strip offsets must fit in the 4 byte value field of the entry
 					int size = GetTypeSize(type);
-					int sizeinByte = (int) (((long)size) * ((long)cnt));
+					int sizeinByte = (int) ((long)size * cnt);
 					// Only one strip offset held inline in the value field is supported; larger
 					// arrays would hold an offset to offsets that also need shifting, and two inline
 					// SHORTs would each need their own shift.
@@ -249,7 +249,7 @@ namespace MergeTiffLib
 					//  if the data does not fit in 4 bytes, value is an offset
 					//  into the file and must be adjusted
 					int size = GetTypeSize(type);
-					int sizeinByte = (int) (((long)size) * ((long)cnt));
+					int sizeinByte = (int) ((long)size * cnt);
 					// Values of 4 bytes or less sit inline and must not be shifted; unknown types
 					// have size 0 and are left alone.
 					if( sizeinByte > 4)
@@ -270,9 +270,9 @@ namespace MergeTiffLib
 
 		private void CheckIFD(int ifdOffset, short count)
 		{
-			// Long arithmetic keeps a large count or offset from overflowing before the length
+			// Long arithmetic keeps a large offset from overflowing before the length
 			// comparison.
-			if (ifdOffset < 0 || count < 0 || (long)ifdOffset + 2 + (long)count * 12 + 4 > m_fs.Length)
+			if (ifdOffset < 0 || count < 0 || (long)ifdOffset + 2 + count * 12 + 4 > m_fs.Length)
 				throw new InvalidDataException("IFD lies outside the file");
 		}
 
