@@ -82,13 +82,13 @@ namespace MergeTiffLib
 			// The appended bytes start at the old end of file but were taken from offset 8 of the
 			// second file, so each of its offsets shifts by fileSize-8; e.g. a 1000-byte target
 			// and a first IFD at 8 give 1000.
-			int lastIFDOffset = BitConverter.ToInt32 (opbyte2, 4);
-			lastIFDOffset += (fileSize - 8);
-			SetLastIFDOffset (lastIFDOffset);
+			int firstAppendedIFDOffset = BitConverter.ToInt32 (opbyte2, 4);
+			firstAppendedIFDOffset += (fileSize - 8);
+			SetLastIFDOffset (firstAppendedIFDOffset);
 
 			// FixTags starts at the already shifted first appended IFD and adds the same shift to
 			// each later next-IFD pointer and to each out-of-line value offset.
-			FixTags(lastIFDOffset, fileSize-8);		
+			FixTags(firstAppendedIFDOffset, fileSize-8);		
 			return true;
 		}
 
