@@ -58,8 +58,8 @@ namespace MergeTiffLib
 
 			FileStream fs2 = new FileStream (filetoMerge.GetFileName(), FileMode.Open, FileAccess.Read);
 			int fileSize2 = (int)fs2.Length;
-			byte[] opbyte2 = new byte[fileSize2];
-			fs2.Read (opbyte2, 0, fileSize2); 
+			byte[] fileBytes2 = new byte[fileSize2];
+			fs2.Read (fileBytes2, 0, fileSize2); 
 			fs2.Close ();
 
 			// Offsets and counts are read little-endian, so both files must have the "II" byte
@@ -67,7 +67,7 @@ namespace MergeTiffLib
 			byte[] byteOrder = new byte[2];
 			m_fs.Seek(0, SeekOrigin.Begin);
 			m_fs.Read(byteOrder, 0, 2);
-			if( byteOrder[0] != 'I' || byteOrder[1] != 'I' || opbyte2[0] != 'I' || opbyte2[1] != 'I')
+			if( byteOrder[0] != 'I' || byteOrder[1] != 'I' || fileBytes2[0] != 'I' || fileBytes2[1] != 'I')
 			{
 				throw new NotSupportedException("only little-endian TIFF is supported");
 			}
@@ -76,13 +76,13 @@ namespace MergeTiffLib
 			m_fs.Position = m_fs.Length;
 			// Skipping the second file's 8-byte header keeps a single header at the start; its
 			// IFDs, strips and tag data follow the target's bytes unchanged.
-			m_fs.Write (opbyte2, 8, fileSize2-8);
+			m_fs.Write (fileBytes2, 8, fileSize2-8);
 
 
 			// The appended bytes start at the old end of file but were taken from offset 8 of the
 			// second file, so each of its offsets shifts by fileSize-8; e.g. a 1000-byte target
 			// and a first IFD at 8 give 1000.
-			int firstAppendedIFDOffset = BitConverter.ToInt32 (opbyte2, 4);
+			int firstAppendedIFDOffset = BitConverter.ToInt32 (fileBytes2, 4);
 			firstAppendedIFDOffset += (fileSize - 8);
 			SetLastIFDOffset (firstAppendedIFDOffset);
 
